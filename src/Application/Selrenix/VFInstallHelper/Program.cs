@@ -110,6 +110,8 @@ namespace VFInstallHelper
 
         private static void Wait()
         {
+            Console.WriteLine("Press any key to continue...");
+            Console.ReadKey();
         }
 
         private static void ModifyAppConfigFiles(string configFilePath, string installPath)
@@ -163,7 +165,7 @@ namespace VFInstallHelper
         {
             string xmlPath = Path.Combine(path, "Settings\\" + applicationName + ".vset");
 
-            string arguments = string.Format("-rk {0} -path \"{1}\"", @"SOFTWARE\TelbeRen\ValiFrame", xmlPath);
+            string arguments = string.Format("-rk \"{0}\" -path \"{1}\"", @"SOFTWARE\TelbeRen\ValiFrame", xmlPath);
 
             if (!File.Exists(xmlPath))
             {
