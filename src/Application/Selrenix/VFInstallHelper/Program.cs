@@ -193,9 +193,9 @@ namespace VFInstallHelper
             DirectorySecurity folderAcl = folderInfo.GetAccessControl();
 
             // Add a new ACL
-            SecurityIdentifier everyoneSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-            NTAccount everyoneAccount = (NTAccount)everyoneSid.Translate(typeof(NTAccount));
-            folderAcl.AddAccessRule(new FileSystemAccessRule(everyoneAccount, FileSystemRights.FullControl, AccessControlType.Allow));
+            SecurityIdentifier usersSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+            NTAccount usersAccount = (NTAccount)usersSid.Translate(typeof(NTAccount));
+            folderAcl.AddAccessRule(new FileSystemAccessRule(usersAccount, FileSystemRights.FullControl, AccessControlType.Allow));
 
             folderInfo.SetAccessControl(folderAcl);
 
@@ -205,7 +205,7 @@ namespace VFInstallHelper
                 // Get the current file ACL
                 FileSecurity acl = file.GetAccessControl();
 
-                acl.AddAccessRule(new FileSystemAccessRule(everyoneAccount, FileSystemRights.FullControl, AccessControlType.Allow));
+                acl.AddAccessRule(new FileSystemAccessRule(usersAccount, FileSystemRights.FullControl, AccessControlType.Allow));
                 file.SetAccessControl(acl);
             }
 
