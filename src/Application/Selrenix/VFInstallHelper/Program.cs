@@ -116,11 +116,8 @@ namespace VFInstallHelper
 
         private static void ModifyAppConfigFiles(string configFilePath, string installPath)
         {
-            string path1 = "";
-            string path2 = "";
-
-            path1 = Path.Combine(installPath, "ValiFrame.exe.config");
-            path2 = Path.Combine(installPath, "StationConfigurator.exe.config");
+            string path1 = Path.Combine(installPath, "ValiFrame.exe.config");
+            string path2 = Path.Combine(installPath, "StationConfigurator.exe.config");
 
             ModifyAppConfigFile(path1, configFilePath);
             ModifyAppConfigFile(path2, configFilePath);
