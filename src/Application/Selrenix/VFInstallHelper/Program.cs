@@ -116,11 +116,11 @@ namespace VFInstallHelper
 
         private static void ModifyAppConfigFiles(string configFilePath, string installPath)
         {
-            string path1 = Path.Combine(installPath, "ValiFrame.exe.config");
-            string path2 = Path.Combine(installPath, "StationConfigurator.exe.config");
+            string valiFrameConfigPath = Path.Combine(installPath, "ValiFrame.exe.config");
+            string stationConfiguratorConfigPath = Path.Combine(installPath, "StationConfigurator.exe.config");
 
-            ModifyAppConfigFile(path1, configFilePath);
-            ModifyAppConfigFile(path2, configFilePath);
+            ModifyAppConfigFile(valiFrameConfigPath, configFilePath);
+            ModifyAppConfigFile(stationConfiguratorConfigPath, configFilePath);
         }
 
         private static void ModifyAppConfigFile(string path, string configFilePath)
