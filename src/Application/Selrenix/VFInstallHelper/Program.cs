@@ -166,11 +166,11 @@ namespace VFInstallHelper
 
             if (!File.Exists(xmlPath))
             {
-                ProcessStartInfo csExe = new ProcessStartInfo(Path.Combine(installPath, "VFRegistryToXml2Converter.exe"),
-                                                              arguments);
-                csExe.CreateNoWindow = true;
+                ProcessStartInfo converterStartInfo = new ProcessStartInfo(Path.Combine(installPath, "VFRegistryToXml2Converter.exe"),
+                                                                           arguments);
+                converterStartInfo.CreateNoWindow = true;
 
-                Process process = Process.Start(csExe);
+                Process process = Process.Start(converterStartInfo);
                 process.WaitForExit();
             }
 
